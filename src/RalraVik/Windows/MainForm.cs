@@ -115,7 +115,7 @@ public sealed class MainForm : Form
 
         playbackTimer.Tick += (_, _) => UpdatePlayback();
         playbackTimer.Start();
-        baseUrl = ProductionUrl;
+        baseUrl = Environment.GetEnvironmentVariable("MEDIA_PORTAL_URL") ?? ProductionUrl;
         Resize += (_, _) => Fit();
 
         refreshTimer.Tick += async (_, _) =>
@@ -937,8 +937,8 @@ public sealed class MainForm : Form
             string documents = Path.Combine(appData, "documents");
             Directory.CreateDirectory(documents);
             string file = Path.Combine(documents, Guid.NewGuid() + Path.GetExtension(selected.FileName));
-            await using var input = await response.Content.ReadAsStreamAsync();
-            await using (var output = File.Create(file))
+            using var input = await response.Content.ReadAsStreamAsync();
+            using (var output = File.Create(file))
             {
                 byte[] buffer = new byte[81920];
                 long count = 0;
@@ -1065,7 +1065,7 @@ public sealed class MainForm : Form
     {
         try
         {
-            using HttpResponseMessage response = await http.GetAsync("https://media-portal.example/downloads/pelvivia-lite-windows.json");
+            using HttpResponseMessage response = await http.GetAsync(baseUrl + "/downloads/pelvivia-lite-windows.json");
             response.EnsureSuccessStatusCode();
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             var root = document.RootElement;

@@ -115,7 +115,9 @@ internal static class NativeRequest
         }
         protected override bool TryComputeLength(out long length) { length = bytes.Length; return true; }
         protected override Tasks.Task SerializeToStreamAsync(Stream stream, TransportContext? context) => Write(stream, Threading.CancellationToken.None);
+#if NET5_0_OR_GREATER
         protected override Tasks.Task SerializeToStreamAsync(Stream stream, TransportContext? context, Threading.CancellationToken cancellation) => Write(stream, cancellation);
+#endif
         private async Tasks.Task Write(Stream stream, Threading.CancellationToken cancellation)
         {
             int offset = 0; const int chunk = 16 * 1024;

@@ -1,0 +1,134 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RalraVik.Windows.Tests;
+
+/// <summary>Drives the program's forms as a user would, from the test thread, on one shared UI thread.</summary>
+static class Ui
+{
+    private static readonly Control marshal = Start();
+
+    private static Control Start()
+    {
+        Control? created = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            created = new Control();
+            created.CreateControl();
+            _ = created.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return created!;
+    }
+
+    internal static T Run<T>(Func<T> action) => (T)marshal.Invoke(action);
+    internal static void Run(Action action) => marshal.Invoke(action);
+
+    /// <summary>Posts the action, so that a modal dialog that it opens does not block the test.</summary>
+    internal static void Post(Action action) => marshal.BeginInvoke(action);
+
+    internal static IEnumerable<Control> All(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+
+    internal static IEnumerable<Control> Visible() =>
+        Application.OpenForms.Cast<Form>().Reverse().Where(form => form.Visible).SelectMany(form => All(form).Prepend(form)).Where(control => control.Visible);
+
+    internal static T Find<T>(string textOrName) where T : Control => WaitFor(() =>
+        Visible().OfType<T>().FirstOrDefault(control => control.Text == textOrName || control.AccessibleName == textOrName), "« " + textOrName + " »")!;
+
+    internal static void Click(string textOrName)
+    {
+        var button = Find<ButtonBase>(textOrName);
+        WaitFor(() => button.Enabled, textOrName + " enabled");
+        Post(() => ((IButtonControl)button).PerformClick());
+    }
+
+    internal static void Type(string textOrName, string text)
+    {
+        var box = Find<TextBox>(textOrName);
+        Run(() => box.Text = text);
+    }
+
+    internal static bool Shows(string fragment) => Visible().Any(control => control.Text.Contains(fragment));
+
+    internal static void Expect(string fragment) => WaitFor(() => Shows(fragment), "« " + fragment + " » on screen");
+
+    /// <summary>Polls the condition on the UI thread until it holds or 30 seconds pass.</summary>
+    internal static T WaitFor<T>(Func<T> condition, string what)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(30))
+        {
+            var result = Run(condition);
+            if (result is not (null or false)) return result;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("Waited in vain for " + what + ". On screen: " + string.Join(" | ", Run(() => Visible().Select(control => control.Text).Where(text => text.Length > 0).ToArray())));
+    }
+
+    /// <summary>Opens the program's main window on fresh app data unless keepData, and waits until its player is ready.</summary>
+    internal static MainForm Open(bool keepData = false)
+    {
+        string appData = Path.Combine(AppContext.BaseDirectory, "recette-data");
+        if (!keepData && Directory.Exists(appData)) Directory.Delete(appData, true);
+        var form = Run(() => { var created = new MainForm(); created.Show(); return created; });
+        WaitFor(() => !Shows("Préparation du lecteur multimédia"), "the player");
+        return form;
+    }
+
+    internal static void Close(Form form) => Run(form.Close);
+}
+
+/// <summary>The portal stand-in, on its own copy of the shipped data and a free loopback port.</summary>
+sealed class Portal : IDisposable
+{
+    private static readonly string Root = FindRoot();
+    private readonly Process process;
+    internal string Data { get; } = Path.Combine(Path.GetTempPath(), "portal-" + Guid.NewGuid().ToString("N"));
+    internal string Url { get; }
+
+    internal Portal()
+    {
+        Copy(Path.Combine(Root, "stubs", "media-portal", "data"), Data);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(Root, "stubs", "media-portal", "bin", "Debug", "net10.0", "MediaPortal.dll")}\" --urls {Url} --data \"{Data}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+        Environment.SetEnvironmentVariable("MEDIA_PORTAL_URL", Url);
+        using var http = new HttpClient();
+        Ui.WaitFor(() => { try { return http.GetAsync(Url + "/downloads/pelvivia-lite-windows.json").Result.IsSuccessStatusCode; } catch { return false; } }, "the portal");
+    }
+
+    internal void Write(string name, string text) => File.WriteAllText(Path.Combine(Data, name), text);
+
+    private static string FindRoot()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(folder.FullName, "RalraVik.sln"))) folder = folder.Parent!;
+        return folder.FullName;
+    }
+
+    private static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        foreach (var folder in Directory.GetDirectories(from)) Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill();
+        process.WaitForExit();
+        Directory.Delete(Data, true);
+    }
+}
