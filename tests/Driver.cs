@@ -85,6 +85,26 @@ static class Ui
     }
 
     internal static void Close(Form form) => Run(form.Close);
+
+    internal static void SignIn(string login, string password)
+    {
+        Type("Identifiant ou adresse électronique", login);
+        Type("Mot de passe", password);
+        Click("Se connecter");
+    }
+
+    /// <summary>Answers the open-file dialog with the given file.</summary>
+    internal static void ChooseFile(string file)
+    {
+        var dialog = WaitFor(() => Visible().OfType<Form>().FirstOrDefault(form => form.Text == "Open"), "the open-file dialog");
+        Run(() => All(dialog).OfType<ComboBox>().First(box => box.Text.Length == 0).Text = file);
+        Post(() => All(dialog).OfType<Button>().First(button => button.Text == "Open").PerformClick());
+    }
+
+    /// <summary>Raises a mouse event on a control as the mouse itself would.</summary>
+    internal static void Mouse(Control control, string handler, int x, int y) => Run(() =>
+        typeof(Control).GetMethod(handler, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(control, [new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)]));
 }
 
 /// <summary>The portal stand-in, on its own copy of the shipped data and a free loopback port.</summary>

@@ -139,7 +139,12 @@ public sealed class MainForm : Form
                 player = new MediaPlayer(vlc);
                 video = new VideoView { MediaPlayer = player, Height = 300, BackColor = Color.Black };
                 token = LoadToken();
-                if (token.Length > 0) await Guard(async () => SetUser((await Api("/api/pelvivia-lite/auth")).GetProperty("user")));
+                if (token.Length > 0)
+                {
+                    // Guard does nothing while busy, so the start hands over to it.
+                    busy = false;
+                    await Guard(async () => SetUser((await Api("/api/pelvivia-lite/auth")).GetProperty("user")));
+                }
             }
             catch
             {
