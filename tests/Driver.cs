@@ -101,6 +101,17 @@ static class Ui
         Post(() => All(dialog).OfType<Button>().First(button => button.Text == "Open").PerformClick());
     }
 
+    /// <summary>Writes a WAV file of a sine tone, seconds long, at 8 kHz in 16 bits.</summary>
+    internal static void WriteTone(string file, int seconds)
+    {
+        int samples = 8000 * seconds;
+        using var writer = new BinaryWriter(File.Create(file));
+        writer.Write("RIFF".ToCharArray()); writer.Write(36 + samples * 2); writer.Write("WAVEfmt ".ToCharArray());
+        writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(8000); writer.Write(16000); writer.Write((short)2); writer.Write((short)16);
+        writer.Write("data".ToCharArray()); writer.Write(samples * 2);
+        for (int i = 0; i < samples; i++) writer.Write((short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / 8000)));
+    }
+
     /// <summary>Raises a mouse event on a control as the mouse itself would.</summary>
     internal static void Mouse(Control control, string handler, int x, int y) => Run(() =>
         typeof(Control).GetMethod(handler, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
@@ -126,10 +137,18 @@ sealed class Portal : IDisposable
         process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
         Environment.SetEnvironmentVariable("MEDIA_PORTAL_URL", Url);
         using var http = new HttpClient();
-        Ui.WaitFor(() => { try { return http.GetAsync(Url + "/downloads/pelvivia-lite-windows.json").Result.IsSuccessStatusCode; } catch { return false; } }, "the portal");
+        for (int attempt = 0; ; attempt++)
+        {
+            try { if (http.GetAsync(Url + "/downloads/pelvivia-lite-windows.json").Result.IsSuccessStatusCode) break; }
+            catch when (attempt < 300) { }
+            Thread.Sleep(100);
+        }
     }
 
     internal void Write(string name, string text) => File.WriteAllText(Path.Combine(Data, name), text);
+
+    internal void Assign(params string[] files) => Write("assignments.json",
+        "[" + string.Join(",", files.Select(file => $"{{\"login\":\"camille\",\"file\":\"{file}\",\"expiresAt\":null,\"message\":\"\"}}")) + "]");
 
     private static string FindRoot()
     {

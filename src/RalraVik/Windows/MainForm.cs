@@ -834,6 +834,10 @@ public sealed class MainForm : Form
             var document = await Api("/api/pelvivia-lite/media");
             if (current != generation) return;
             var next = JsonSerializer.Deserialize<List<MediaItem>>(document.GetProperty("media").GetRawText(), jsonOptions) ?? [];
+            bool changed = JsonSerializer.Serialize(next) != JsonSerializer.Serialize(catalogue);
+            catalogue = next;
+            if (changed || list?.Items.Count == 0) RenderList(fields.TryGetValue("search", out var search) ? search.Text : "");
+            // After the list is drawn, so that its count does not replace the message.
             if (activeFile != null && next.All(item => item.FilePath != activeFile))
             {
                 Stop();
@@ -841,9 +845,6 @@ public sealed class MainForm : Form
                 if (preview != null) preview.Image = null;
                 status.Text = "Ce média a expiré ou son accès a été révoqué.";
             }
-            bool changed = JsonSerializer.Serialize(next) != JsonSerializer.Serialize(catalogue);
-            catalogue = next;
-            if (changed || list?.Items.Count == 0) RenderList(fields.TryGetValue("search", out var search) ? search.Text : "");
         }
         catch (Exception error)
         {
