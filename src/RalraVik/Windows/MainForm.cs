@@ -583,6 +583,7 @@ public sealed class MainForm : Form
             Process.Start(new ProcessStartInfo(baseUrl + "/pelvivia-lite-confidentialite.txt") { UseShellExecute = true });
             return Task.CompletedTask;
         });
+        Button? cancelButton = null;
         Button sendButton = Button("Envoyer la demande", () => Task.CompletedTask);
         sendButton.Click += async (_, _) =>
         {
@@ -590,6 +591,8 @@ public sealed class MainForm : Form
             sendButton.Enabled = false;
             await Guard(async () =>
             {
+                // Guard has just disabled every button; the send stays cancellable.
+                cancelButton!.Enabled = true;
                 if (identityPhoto == null) throw new InvalidOperationException("Sélectionnez votre photo.");
                 var answers = fields.ToDictionary(f => f.Key, f => f.Value.Text.Trim());
                 NativeRequest.Validate(answers, relation.SelectedIndex);
@@ -620,7 +623,7 @@ public sealed class MainForm : Form
         };
         body.Controls.Remove(statusPanel);
         body.Controls.Add(statusPanel);
-        Button("Annuler l’envoi", () =>
+        cancelButton = Button("Annuler l’envoi", () =>
         {
             requestCancellation?.Cancel();
             return Task.CompletedTask;
