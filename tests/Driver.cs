@@ -21,6 +21,8 @@ static class Ui
             created.CreateControl();
             _ = created.Handle;
             ready.Set();
+            // Wakes the message loop every 100 ms, so that no posted call waits on an idle loop.
+            using var heartbeat = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
             Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
@@ -29,8 +31,15 @@ static class Ui
         return created!;
     }
 
-    internal static T Run<T>(Func<T> action) => (T)marshal.Invoke(action);
-    internal static void Run(Action action) => marshal.Invoke(action);
+    internal static T Run<T>(Func<T> action)
+    {
+        if (!marshal.InvokeRequired) return action();
+        var call = marshal.BeginInvoke(action);
+        if (!call.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60))) throw new TimeoutException("The UI thread did not answer for a minute.");
+        return (T)marshal.EndInvoke(call);
+    }
+
+    internal static void Run(Action action) => Run(() => { action(); return true; });
 
     /// <summary>Posts the action, so that a modal dialog that it opens does not block the test.</summary>
     internal static void Post(Action action) => marshal.BeginInvoke(action);
@@ -116,6 +125,33 @@ static class Ui
     internal static void Mouse(Control control, string handler, int x, int y) => Run(() =>
         typeof(Control).GetMethod(handler, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
             .Invoke(control, [new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)]));
+}
+
+/// <summary>The program's main window, against a portal stand-in of its own.</summary>
+sealed class App : IDisposable
+{
+    internal Portal Portal { get; private set; }
+    internal MainForm Form { get; private set; }
+
+    internal App(Portal? portal = null)
+    {
+        Portal = portal ?? new Portal();
+        Form = Ui.Open();
+    }
+
+    /// <summary>Closes the window and opens a new one on the same app data, against a new portal if one is given.</summary>
+    internal void Restart(Portal? portal = null)
+    {
+        Ui.Close(Form);
+        if (portal != null) { Portal.Dispose(); Portal = portal; }
+        Form = Ui.Open(keepData: true);
+    }
+
+    public void Dispose()
+    {
+        Ui.Close(Form);
+        Portal.Dispose();
+    }
 }
 
 /// <summary>The portal stand-in, on its own copy of the shipped data and a free loopback port.</summary>

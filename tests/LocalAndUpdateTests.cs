@@ -5,14 +5,13 @@ public class LocalAndUpdateTests
     [Fact]
     public void LocalFilesAndM3UListsPlay()
     {
-        using var portal = new Portal();
+        using var app = new App();
         string folder = Path.Combine(Path.GetTempPath(), "local-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Ui.WriteTone(Path.Combine(folder, "un.wav"), 20);
         Ui.WriteTone(Path.Combine(folder, "deux.wav"), 30);
         File.WriteAllText(Path.Combine(folder, "liste.m3u"), "#EXTM3U\nun.wav\n#EXTINF:30,Deux\ndeux.wav\n");
         File.WriteAllText(Path.Combine(folder, "vide.m3u"), "#EXTM3U\n# rien\n");
-        var form = Ui.Open();
         try
         {
             Ui.Click("Ouvrir un fichier local ou une liste M3U");
@@ -33,7 +32,7 @@ public class LocalAndUpdateTests
             Ui.Expect("deux.wav");
             Ui.WaitFor(() => Ui.Visible().Any(label => label.Text.EndsWith(" / 00:30") && !label.Text.StartsWith("00:00")), "the chosen entry to play");
         }
-        finally { Ui.Close(form); Directory.Delete(folder, true); }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Theory]
@@ -41,17 +40,13 @@ public class LocalAndUpdateTests
     [InlineData("42.9.7", false)]
     public void TheStartAsksAboutANewerVersionOnly(string version, bool asked)
     {
-        using var portal = new Portal();
+        var portal = new Portal();
         portal.Write(Path.Combine("public", "downloads", "pelvivia-lite-windows.json"), $"{{\"version\":\"{version}\",\"url\":\"/downloads/pelvivia-lite-{version}.exe\"}}");
-        var form = Ui.Open();
-        try
-        {
-            Ui.Find<Button>("Se connecter");
-            if (!asked) Thread.Sleep(2000);
-            var question = asked ? Ui.WaitFor(() => Ui.Visible().OfType<Form>().FirstOrDefault(window => window.Text == "PelviVia Lite"), "the update question") : null;
-            Assert.Equal(asked, Ui.Run(() => Ui.Visible().OfType<Form>().Any(window => window.Text == "PelviVia Lite")));
-            if (question != null) Ui.Post(() => question.DialogResult = DialogResult.No);
-        }
-        finally { Ui.Close(form); }
+        using var app = new App(portal);
+        Ui.Find<Button>("Se connecter");
+        if (!asked) Thread.Sleep(2000);
+        var question = asked ? Ui.WaitFor(() => Ui.Visible().OfType<Form>().FirstOrDefault(window => window.Text == "PelviVia Lite"), "the update question") : null;
+        Assert.Equal(asked, Ui.Run(() => Ui.Visible().OfType<Form>().Any(window => window.Text == "PelviVia Lite")));
+        if (question != null) Ui.Post(() => question.DialogResult = DialogResult.No);
     }
 }

@@ -53,21 +53,20 @@ public class RequestTests
     [Fact]
     public void ARequestWithACroppedPhotoReachesThePortalOnce()
     {
-        using var portal = new Portal();
+        using var app = new App();
         string picture = Picture();
-        var form = Ui.Open();
         try
         {
             Fill("", "awa@example.org");
             ChoosePhoto(picture);
             Ui.Click("Envoyer la demande");
             Ui.Expect("Indiquez votre prénom et votre nom");
-            Assert.False(Directory.Exists(Path.Combine(portal.Data, "requests")));
+            Assert.False(Directory.Exists(Path.Combine(app.Portal.Data, "requests")));
             Ui.Type("Prénom", "Awa");
             Ui.Click("Envoyer la demande");
             Ui.Expect("Demande transmise");
             Ui.Expect("Votre demande a bien été reçue");
-            string saved = Directory.GetFiles(Path.Combine(portal.Data, "requests"), "*.jpg").Single();
+            string saved = Directory.GetFiles(Path.Combine(app.Portal.Data, "requests"), "*.jpg").Single();
             using (var jpeg = Image.FromFile(saved)) Assert.Equal(new Size(300, 400), jpeg.Size);
             Assert.Contains("6 98 76 54 32", File.ReadAllText(Path.ChangeExtension(saved, ".json")));
             Ui.Click("Revenir à la connexion");
@@ -76,16 +75,15 @@ public class RequestTests
             Ui.Click("Envoyer la demande");
             Ui.Expect("Une demande existe déjà pour cette adresse");
         }
-        finally { Ui.Close(form); File.Delete(picture); }
+        finally { File.Delete(picture); }
     }
 
     [Fact]
     public void TheCropKeepsTheFramedRegionAndAnUnreadableFileIsRefused()
     {
-        using var portal = new Portal();
+        using var app = new App();
         string picture = Picture(), broken = Path.ChangeExtension(Path.GetTempFileName(), ".png");
         File.WriteAllText(broken, "pas une image");
-        var form = Ui.Open();
         try
         {
             Ui.Click("Demander un compte");
@@ -102,7 +100,7 @@ public class RequestTests
                 Assert.True(pixel.R > 200 && pixel.G < 60 && pixel.B < 60, $"{pixel} at {x},{y}");
             }
         }
-        finally { Ui.Close(form); File.Delete(picture); File.Delete(broken); }
+        finally { File.Delete(picture); File.Delete(broken); }
     }
 
     [Fact]

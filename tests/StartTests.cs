@@ -5,13 +5,8 @@ public class StartTests
     [Fact]
     public void StartShowsTheLoginScreenWithThePlayerReady()
     {
-        using var portal = new Portal();
-        var form = Ui.Open();
-        try
-        {
-            Ui.Find<Button>("Se connecter");
-            Assert.False(Ui.Shows("moteur multimédia"));
-        }
-        finally { Ui.Close(form); }
+        using var app = new App();
+        Ui.Find<Button>("Se connecter");
+        Assert.False(Ui.Shows("moteur multimédia"));
     }
 }
