@@ -177,6 +177,7 @@ sealed class Portal : IDisposable
         {
             try { if (http.GetAsync(Url + "/downloads/pelvivia-lite-windows.json").Result.IsSuccessStatusCode) break; }
             catch when (attempt < 300) { }
+            if (attempt >= 300) throw new TimeoutException("The portal stand-in did not start.");
             Thread.Sleep(100);
         }
     }

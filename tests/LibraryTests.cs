@@ -12,15 +12,21 @@ public class LibraryTests
         list.SelectedIndex = list.Items.Cast<object>().Select(list.GetItemText).ToList().IndexOf(fileName);
     });
 
-    [Fact]
-    public void AnAudioPlaysSeeksAndStops()
+    /// <summary>Signs in with a tone of the given length as the one assigned media, and selects it.</summary>
+    private static void SelectAssignedTone(App app, int seconds)
     {
-        using var app = new App();
-        Ui.WriteTone(Path.Combine(app.Portal.Data, "media", "ton.wav"), 20);
+        Ui.WriteTone(Path.Combine(app.Portal.Data, "media", "ton.wav"), seconds);
         app.Portal.Assign("ton.wav");
         Ui.SignIn("camille", "Fleuve-Ardent-2026");
         Ui.Expect("1 média(s)");
         Select("ton.wav");
+    }
+
+    [Fact]
+    public void AnAudioPlaysSeeksAndStops()
+    {
+        using var app = new App();
+        SelectAssignedTone(app, 20);
         Ui.Click("Lire");
         Ui.WaitFor(() => Time() is { } time && time.EndsWith("/ 00:20") && !time.StartsWith("00:00"), "the time to advance");
         var slider = Ui.Find<TrackBar>("Position dans le média");
@@ -36,11 +42,7 @@ public class LibraryTests
     public void AMediaRevokedAfterListingDoesNotPlay()
     {
         using var app = new App();
-        Ui.WriteTone(Path.Combine(app.Portal.Data, "media", "ton.wav"), 2);
-        app.Portal.Assign("ton.wav");
-        Ui.SignIn("camille", "Fleuve-Ardent-2026");
-        Ui.Expect("1 média(s)");
-        Select("ton.wav");
+        SelectAssignedTone(app, 2);
         app.Portal.Assign();
         Ui.Click("Lire");
         Ui.Expect("Ce média a expiré ou son accès a été révoqué.");
