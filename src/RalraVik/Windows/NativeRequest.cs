@@ -11,8 +11,6 @@ using System.Linq;
 using System.Net.Mail;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Threading = System.Threading;
-using Tasks = System.Threading.Tasks;
 namespace RalraVik.Windows;
 /// <summary>Shared client operations, validation and JPEG preparation.</summary>
 internal static class NativeRequest
@@ -64,7 +62,7 @@ internal static class NativeRequest
         }
         throw new InvalidOperationException("Cette photo est trop complexe. Choisissez une photo de portrait plus simple.");
     }
-    internal static async Task<JsonElement> Submit(HttpClient http, string baseUrl, IReadOnlyDictionary<string, string> values, int relation, byte[] photo, IProgress<int> progress, Threading.CancellationToken cancellation)
+    internal static async Task<JsonElement> Submit(HttpClient http, string baseUrl, IReadOnlyDictionary<string, string> values, int relation, byte[] photo, IProgress<int> progress, CancellationToken cancellation)
     {
         using var form = new MultipartFormDataContent();
         foreach (var pair in values) form.Add(new StringContent(pair.Value), pair.Key);
@@ -114,11 +112,11 @@ internal static class NativeRequest
             Headers.ContentType = contentType;
         }
         protected override bool TryComputeLength(out long length) { length = bytes.Length; return true; }
-        protected override Tasks.Task SerializeToStreamAsync(Stream stream, TransportContext? context) => Write(stream, Threading.CancellationToken.None);
+        protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context) => Write(stream, CancellationToken.None);
 #if NET5_0_OR_GREATER
-        protected override Tasks.Task SerializeToStreamAsync(Stream stream, TransportContext? context, Threading.CancellationToken cancellation) => Write(stream, cancellation);
+        protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellation) => Write(stream, cancellation);
 #endif
-        private async Tasks.Task Write(Stream stream, Threading.CancellationToken cancellation)
+        private async Task Write(Stream stream, CancellationToken cancellation)
         {
             int offset = 0; const int chunk = 16 * 1024;
             // Progress is the percentage of bytes written so far, reported after each 16 KiB
