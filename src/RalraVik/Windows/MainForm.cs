@@ -686,9 +686,9 @@ public sealed class MainForm : Form
         left.Controls.Add(title);
         left.Controls.Add(actions);
 
-        var player = BuildPlayer();
+        var libraryPlayer = BuildPlayer();
         libraryColumns.Controls.Add(left, 0, 0);
-        libraryColumns.Controls.Add(player, 1, 0);
+        libraryColumns.Controls.Add(libraryPlayer, 1, 0);
         Controls.Add(libraryWorkspace);
         libraryWorkspace.BringToFront();
         Fit();
