@@ -172,7 +172,7 @@ public sealed class MainForm : Form
         };
     }
 
-    [System.Diagnostics.Conditional("DEBUG")]
+    [Conditional("DEBUG")]
     private static void DebugTrace(string stage)
     {
         try
